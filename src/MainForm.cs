@@ -401,9 +401,9 @@ namespace KeepAffinity.NET
 			int nLastDot = sProcName.LastIndexOf (".");
 
 			// Strips the text from the last dot on, so "notepad.exe" becomes "notepad" as
-			// GetProcessesByName expects. A name without a dot gives -1 here and Remove throws;
-			// from the timer that exception is not caught.
-			sProcName = sProcName.Remove (nLastDot, sProcName.Length - nLastDot);;
+			// GetProcessesByName expects. A name without a dot is taken as it is.
+			if (nLastDot >= 0)
+				sProcName = sProcName.Remove (nLastDot, sProcName.Length - nLastDot);;
 			
 			Process[] threads = Process.GetProcessesByName (sProcName);
 			int processorCounter = 0;

@@ -138,15 +138,22 @@ namespace KeepAffinity.NET.Tests
 		{
 			StartSpin();
 			ShowWithConfig("spin.exe\n0\n");
-			TimerMain.Enabled = false;
-			Get("btnKeepIt").Enabled = true;
-			Get("cbCheckEvery").Enabled = true;
 
-			((Button)Get("btnKeepIt")).PerformClick();
+			// With its extension, as listed, and without a dot at all: an error here would show
+			// a MessageBox and hang the test until the hang timeout fails it.
+			foreach (string name in new[] { "spin.exe", "spin" })
+			{
+				TimerMain.Enabled = false;
+				Get("labProcess").Text = name;
+				Get("btnKeepIt").Enabled = true;
+				Get("cbCheckEvery").Enabled = true;
 
-			Assert.True(TimerMain.Enabled);
-			Assert.False(Get("btnKeepIt").Enabled);
-			Assert.False(Get("cbCheckEvery").Enabled);
+				((Button)Get("btnKeepIt")).PerformClick();
+
+				Assert.True(TimerMain.Enabled);
+				Assert.False(Get("btnKeepIt").Enabled);
+				Assert.False(Get("cbCheckEvery").Enabled);
+			}
 		}
 
 		[Fact]
