@@ -36,12 +36,11 @@ namespace KeepAffinity.NET.Tests
 			Directory.Delete(m_Folder, true);
 		}
 
-		private MainForm ShowWithConfig(string config)
+		private void ShowWithConfig(string config)
 		{
 			File.WriteAllText("KeepAffinity.NET.cfg", config);
 			m_Form = new MainForm();
 			m_Form.Show();
-			return m_Form;
 		}
 
 		// A running process named spin.exe: a copy of /bin/sleep.
@@ -111,15 +110,14 @@ namespace KeepAffinity.NET.Tests
 		{
 			Process spin = StartSpin();
 			ShowWithConfig("old.exe\n0\n");
-			ListViewItem listed = null;
 			Func<ListViewItem, bool> isSpin = item => item.Text == "spin.exe" && Convert.ToInt32(item.Tag) == spin.Id;
 
 			ChooseInDialog(item => false, "btnOK");
 			Assert.Equal("old.exe", Get("labProcess").Text);
 			Assert.False(Get("btnKeepIt").Enabled);
 
-			ProcessesForm dialog = ChooseInDialog(item => isSpin(item) && (listed = item) != null, "btnOK");
-			Assert.NotNull(listed);
+			ProcessesForm dialog = ChooseInDialog(isSpin, "btnOK");
+			ListViewItem listed = ((ListView)dialog.Controls["lvProcesses"]).Items.Cast<ListViewItem>().Single(isSpin);
 			Assert.Equal(Environment.UserName, listed.SubItems[1].Text);
 			Assert.Equal("spin.exe", dialog.Process);
 			Assert.Equal(spin.Id, dialog.ProcessId);
