@@ -44,6 +44,15 @@ namespace System.Management
 			if (words.Length != 4 || !string.Equals(words[3], "Win32_Process", StringComparison.OrdinalIgnoreCase))
 				throw new NotSupportedException("Only 'select * from Win32_Process' is answered: " + m_Query.QueryString);
 
+			// User names by uid, from the system's user list; the first entry of a uid counts.
+			var users = new Dictionary<string, string>();
+			foreach (string line in File.ReadAllLines("/etc/passwd"))
+			{
+				string[] fields = line.Split(':');
+				if (fields.Length > 2 && !users.ContainsKey(fields[2]))
+					users[fields[2]] = fields[0];
+			}
+
 			var objects = new List<ManagementObject>();
 			foreach (Process process in Process.GetProcesses())
 			{
@@ -55,7 +64,10 @@ namespace System.Management
 					foreach (string line in File.ReadAllLines("/proc/" + process.Id + "/status"))
 						if (line.StartsWith("Uid:"))
 							uid = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)[1];
-					objects.Add(new ManagementObject(process.MainModule.ModuleName, (uint)process.Id, uid));
+					string owner;
+					if (!users.TryGetValue(uid, out owner))
+						owner = uid;
+					objects.Add(new ManagementObject(process.MainModule.ModuleName, (uint)process.Id, owner));
 				}
 				catch
 				{
@@ -85,11 +97,11 @@ namespace System.Management
 	{
 		private readonly Dictionary<string, object> m_Properties = new Dictionary<string, object>();
 
-		private readonly string m_Uid;
+		private readonly string m_Owner;
 
-		internal ManagementObject(string name, uint processId, string uid)
+		internal ManagementObject(string name, uint processId, string owner)
 		{
-			m_Uid = uid;
+			m_Owner = owner;
 			m_Properties["Name"] = name;
 			m_Properties["ProcessId"] = processId;
 		}
@@ -105,16 +117,7 @@ namespace System.Management
 		{
 			if (methodName != "GetOwner")
 				throw new NotSupportedException("Only GetOwner is answered: " + methodName);
-			args[0] = m_Uid;
-			foreach (string line in File.ReadAllLines("/etc/passwd"))
-			{
-				string[] fields = line.Split(':');
-				if (fields.Length > 2 && fields[2] == m_Uid)
-				{
-					args[0] = fields[0];
-					break;
-				}
-			}
+			args[0] = m_Owner;
 			args[1] = Environment.MachineName;
 			return 0u;
 		}
