@@ -224,14 +224,19 @@ namespace KeepAffinity.NET
 				StreamReader fs = File.OpenText ("KeepAffinity.NET.cfg");
 				labProcess.Text			= fs.ReadLine();
 				// The second line holds the combo index as saved on closing; an unreadable number
-				// lands in the catch below and the timer stays off.
-				cbCheckEvery.SelectedIndex = Convert.ToInt32 (fs.ReadLine());
+				// lands in the catch below, after the file is closed, and the timer stays off.
+				string sIndex = fs.ReadLine();
 				fs.Close();
+				cbCheckEvery.SelectedIndex = Convert.ToInt32 (sIndex);
 				// Pinning runs once at startup before the timer takes over; the timer only fires
 				// after the first full interval.
 				SetProcAffinity (labProcess.Text);
 				timerMain.Enabled = true;
 			} 
+			catch (FileNotFoundException)
+			{
+				// First start: nothing saved yet.
+			}
 			catch 
 			{
 				MessageBox.Show ("Error reading configuration file. If problem persists remove KeepAffinity.NET.cfg file.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
