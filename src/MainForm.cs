@@ -257,8 +257,9 @@ namespace KeepAffinity.NET
 
 		private void btnSetProcess_Click(object sender, System.EventArgs e)
 		{
-			// The timer stays off until Keep It is pressed again, so choosing a new process never
-			// pins it with the old settings.
+			// Once a new process is taken, the timer stays off until Keep It is pressed again, so
+			// it is never pinned with the old settings; with none taken, pinning goes on as before.
+			bool bTimerWasOn = timerMain.Enabled;
 			timerMain.Enabled = false;
 			ProcessesForm pf = new ProcessesForm();
 			if (pf.ShowDialog() == DialogResult.OK && pf.Process != null)
@@ -267,6 +268,9 @@ namespace KeepAffinity.NET
 				cbCheckEvery.Enabled = true;
 				labProcess.Text = pf.Process;
 			}
+			else
+				timerMain.Enabled = bTimerWasOn;
+			pf.Dispose();
 		}
 
 		private void btnKeepIt_Click(object sender, System.EventArgs e)

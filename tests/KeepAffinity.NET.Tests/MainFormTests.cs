@@ -11,14 +11,15 @@ using Xunit;
 
 namespace KeepAffinity.NET.Tests
 {
-	// Each test runs in a temporary working folder holding a KeepAffinity.NET.cfg, since without
-	// one the main form shows a modal MessageBox.
+	// Each test runs in a temporary working folder, where the main form reads and writes its
+	// KeepAffinity.NET.cfg.
 	public class MainFormTests : IDisposable
 	{
 		private readonly string m_OldDirectory = Environment.CurrentDirectory;
 		private readonly string m_Folder = Path.Combine(Path.GetTempPath(), "keepaffinity-" + Guid.NewGuid().ToString("N"));
 		private MainForm m_Form;
 		private Process m_Spin;
+		private ListViewItem[] m_Listed;
 
 		public MainFormTests()
 		{
@@ -78,7 +79,8 @@ namespace KeepAffinity.NET.Tests
 		}
 
 		// Opens the Processes dialog through "Set Process name"; while it is up, a timer selects
-		// the item that fits (if any) and presses the named button. Returns the dialog.
+		// the item that fits (if any), keeps the listed items in m_Listed and presses the named
+		// button. Returns the dialog.
 		private ProcessesForm ChooseInDialog(Func<ListViewItem, bool> select, string button)
 		{
 			ProcessesForm dialog = null;
@@ -91,7 +93,8 @@ namespace KeepAffinity.NET.Tests
 				helper.Stop();
 				try
 				{
-					foreach (ListViewItem item in ((ListView)dialog.Controls["lvProcesses"]).Items)
+					m_Listed = ((ListView)dialog.Controls["lvProcesses"]).Items.Cast<ListViewItem>().ToArray();
+					foreach (ListViewItem item in m_Listed)
 						item.Selected = select(item);
 				}
 				finally
@@ -117,7 +120,7 @@ namespace KeepAffinity.NET.Tests
 			Assert.False(Get("btnKeepIt").Enabled);
 
 			ProcessesForm dialog = ChooseInDialog(isSpin, "btnOK");
-			ListViewItem listed = ((ListView)dialog.Controls["lvProcesses"]).Items.Cast<ListViewItem>().Single(isSpin);
+			ListViewItem listed = m_Listed.Single(isSpin);
 			Assert.Equal(Environment.UserName, listed.SubItems[1].Text);
 			Assert.Equal("spin.exe", dialog.Process);
 			Assert.Equal(spin.Id, dialog.ProcessId);
@@ -125,10 +128,13 @@ namespace KeepAffinity.NET.Tests
 			Assert.True(Get("btnKeepIt").Enabled);
 			Assert.True(Get("cbCheckEvery").Enabled);
 
+			// Cancelled while pinning runs: the pinning goes on.
 			Get("labProcess").Text = "kept.exe";
+			((Button)Get("btnKeepIt")).PerformClick();
 			dialog = ChooseInDialog(isSpin, "btnCancel");
 			Assert.Null(dialog.Process);
 			Assert.Equal("kept.exe", Get("labProcess").Text);
+			Assert.True(TimerMain.Enabled);
 		}
 
 		[Fact]
