@@ -417,21 +417,31 @@ namespace KeepAffinity.NET
 			Process[] threads = Process.GetProcessesByName (sProcName);
 			int processorCounter = 0;
 			// Each running copy gets its own single-core mask in enumeration order: first copy 1
-			// (core 0), second 2 (core 1), third 4 (core 2). The order is whatever the system
-			// returns, so copies can swap cores between runs.
+			// (core 0), second 2 (core 1), third 4 (core 2); with more copies than cores, the
+			// count starts again at core 0. The order is whatever the system returns, so copies
+			// can swap cores between runs.
 			foreach (Process thread in threads)
 			{
 				// The mask is only written when it differs, so copies already on their core are
 				// left alone on each tick.
 				if (thread.ProcessorAffinity.ToInt32() != (int)(System.Math.Pow (2, processorCounter)))
 					thread.ProcessorAffinity = (IntPtr)(long)(System.Math.Pow (2, processorCounter));
-				processorCounter ++;
+				processorCounter = (processorCounter + 1) % Environment.ProcessorCount;
+				thread.Dispose();
 			}
 		}
 
 		private void timerMain_Tick(object sender, System.EventArgs e)
 		{
-			SetProcAffinity (labProcess.Text);
+			try
+			{
+				SetProcAffinity (labProcess.Text);
+			}
+			catch
+			{
+				// A copy that exits meanwhile or can't be opened ends only this round; the next tick
+				// pins again.
+			}
 		}
 
 		private void cbCheckEvery_SelectedIndexChanged(object sender, System.EventArgs e)
