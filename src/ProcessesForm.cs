@@ -165,6 +165,7 @@ namespace KeepAffinity.NET
 			}
 			catch
 			{
+				MessageBox.Show ("Error reading the list of processes", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 			lvProcesses.EndUpdate();
 			this.Cursor = System.Windows.Forms.Cursors.Arrow;
