@@ -412,22 +412,22 @@ namespace KeepAffinity.NET
 			// Strips the text from the last dot on, so "notepad.exe" becomes "notepad" as
 			// GetProcessesByName expects. A name without a dot is taken as it is.
 			if (nLastDot >= 0)
-				sProcName = sProcName.Remove (nLastDot, sProcName.Length - nLastDot);;
+				sProcName = sProcName.Remove (nLastDot, sProcName.Length - nLastDot);
 			
-			Process[] threads = Process.GetProcessesByName (sProcName);
+			Process[] processes = Process.GetProcessesByName (sProcName);
 			int processorCounter = 0;
 			// Each running copy gets its own single-core mask in enumeration order: first copy 1
 			// (core 0), second 2 (core 1), third 4 (core 2); with more copies than cores, the
 			// count starts again at core 0. The order is whatever the system returns, so copies
 			// can swap cores between runs.
-			foreach (Process thread in threads)
+			foreach (Process process in processes)
 			{
 				// The mask is only written when it differs, so copies already on their core are
 				// left alone on each tick.
-				if (thread.ProcessorAffinity.ToInt32() != (int)(System.Math.Pow (2, processorCounter)))
-					thread.ProcessorAffinity = (IntPtr)(long)(System.Math.Pow (2, processorCounter));
+				if (process.ProcessorAffinity.ToInt32() != (int)(System.Math.Pow (2, processorCounter)))
+					process.ProcessorAffinity = (IntPtr)(long)(System.Math.Pow (2, processorCounter));
 				processorCounter = (processorCounter + 1) % Environment.ProcessorCount;
-				thread.Dispose();
+				process.Dispose();
 			}
 		}
 
