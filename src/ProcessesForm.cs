@@ -152,13 +152,13 @@ namespace KeepAffinity.NET
 				searcher = new ManagementObjectSearcher(scope, query);
 				collection = searcher.Get();
 
-				foreach (ManagementObject management in collection)
+				foreach (ManagementObject process in collection)
 				{
-					ListViewItem lviProcess = new ListViewItem (management ["Name"].ToString(), 0);
-					lviProcess.Tag = management ["ProcessId"];
+					ListViewItem lviProcess = new ListViewItem (process ["Name"].ToString(), 0);
+					lviProcess.Tag = process ["ProcessId"];
 					string[] owner = new string [2];
 					// GetOwner fills the array with user and domain; only the user name is shown.
-					management.InvokeMethod("GetOwner", owner);
+					process.InvokeMethod("GetOwner", owner);
 					lviProcess.SubItems.Add (owner [0]);
 					lvProcesses.Items.Add (lviProcess);
 				}
