@@ -317,11 +317,10 @@ namespace KeepAffinity.NET
 				case 11: //1 Hour
 					return 1000 * 60 * 60;
 				case 12: //1 Hour 15 Minutes
-					// 1000 * 60 * 75 = 4,500,000 ms, well inside the int range.
 					return 1000 * 60 * 75;
 				case 13: //1 Hour 30 Minutes
 					return 1000 * 60 * 90;
-				// Indexes outside the list fall back to 10 minutes, e.g. a saved index of 20.
+				// Indexes outside the list fall back to 10 minutes, e.g. a saved -1 (none selected).
 				default: //10 Minutes
 					return 1000 * 60 * 10;
 			}
